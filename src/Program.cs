@@ -839,12 +839,12 @@ partial class Program
 
     /// <summary>
     /// Example: " abc-12/34 " becomes "ABC-1234". If every character is stripped, as with "///",
-    /// the result is "NAO_DETECTADO".
+    /// or the serial is blank, for which Limpar gives "N/A", the result is "NAO_DETECTADO".
     /// </summary>
     static string LimparSerial(string valor)
     {
         string limpo = Limpar(valor, 80).ToUpperInvariant();
-        limpo = Regex.Replace(limpo, "[^A-Z0-9._-]", "");
+        limpo = limpo == "N/A" ? "" : Regex.Replace(limpo, "[^A-Z0-9._-]", "");
 
         return string.IsNullOrWhiteSpace(limpo) ? "NAO_DETECTADO" : limpo;
     }
