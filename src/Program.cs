@@ -19,6 +19,15 @@ partial class Program
     const string ProjectId = "PROJECT_ID_PLACEHOLDER";
     const string VersaoColetor = "1.2.1";
 
+    // Firebase's local emulator settings (host:port) point the calls at this machine; unset, they
+    // go to Google's hosts.
+    static readonly string UrlFirestore = Environment.GetEnvironmentVariable("FIRESTORE_EMULATOR_HOST") is string host && host != ""
+        ? "http://" + host
+        : "https://firestore.googleapis.com";
+    static readonly string UrlAutenticacao = Environment.GetEnvironmentVariable("FIREBASE_AUTH_EMULATOR_HOST") is string host && host != ""
+        ? "http://" + host + "/identitytoolkit.googleapis.com"
+        : "https://identitytoolkit.googleapis.com";
+
     static async Task Main()
     {
         Console.OutputEncoding = System.Text.Encoding.UTF8;
@@ -437,7 +446,7 @@ partial class Program
             // The documentId parameter makes Firestore use the computed ID instead of generating
             // one. The ID is lowercase letters, digits and '_', so escaping leaves it unchanged.
             string url =
-                "https://firestore.googleapis.com/v1/projects/PROJECT_ID_PLACEHOLDER/databases/(default)/documents/mapeamento" +
+                $"{UrlFirestore}/v1/projects/{ProjectId}/databases/(default)/documents/mapeamento" +
                 "?documentId=" + Uri.EscapeDataString(documentId);
 
             var campos = MontarCamposFirestore(inv);
@@ -523,7 +532,7 @@ partial class Program
     /// </summary>
     static async Task<bool> DocumentoExiste(HttpClient client, string colecao, string documentId)
     {
-        string url = $"https://firestore.googleapis.com/v1/projects/{ProjectId}/databases/(default)/documents/{colecao}/{documentId}";
+        string url = $"{UrlFirestore}/v1/projects/{ProjectId}/databases/(default)/documents/{colecao}/{documentId}";
 
         var response = await client.GetAsync(url);
         return response.IsSuccessStatusCode;
@@ -536,7 +545,7 @@ partial class Program
     static async Task<bool> ExisteDocumentoComNumeroSerie(HttpClient client, string colecao, string numeroSerie)
     {
         string url =
-            "https://firestore.googleapis.com/v1/projects/PROJECT_ID_PLACEHOLDER/databases/(default)/documents:runQuery";
+            $"{UrlFirestore}/v1/projects/{ProjectId}/databases/(default)/documents:runQuery";
 
         var query = new Dictionary<string, object>
         {
@@ -657,7 +666,7 @@ partial class Program
         using HttpClient client = new HttpClient();
 
         string url =
-            "https://identitytoolkit.googleapis.com/v1/accounts:signUp?key=" +
+            UrlAutenticacao + "/v1/accounts:signUp?key=" +
             FirebaseApiKey;
 
         string body = "{\"returnSecureToken\":true}";

@@ -51,14 +51,6 @@ static class Execucao
         return (saida.Result, File.Exists(relatorio) ? File.ReadAllText(relatorio) : "");
     }
 
-    /// <summary>
-    /// A host:port on this machine where nothing listens.
-    /// </summary>
-    public static string HostSemServico()
-    {
-        return "127.0.0.1:" + PortaLivre();
-    }
-
     public static int PortaLivre()
     {
         TcpListener escuta = new TcpListener(IPAddress.Loopback, 0);
