@@ -790,6 +790,11 @@ partial class Program
     {
         try
         {
+            // Console tools such as systeminfo print in the OEM code page (850 on a Portuguese
+            // Windows), which .NET reads through the code pages provider.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            Encoding codificacaoOem = Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage);
+
             ProcessStartInfo info = new ProcessStartInfo
             {
                 FileName = arquivo,
@@ -798,8 +803,8 @@ partial class Program
                 RedirectStandardError = true,
                 UseShellExecute = false,
                 CreateNoWindow = true,
-                StandardOutputEncoding = Encoding.UTF8,
-                StandardErrorEncoding = Encoding.UTF8
+                StandardOutputEncoding = codificacaoOem,
+                StandardErrorEncoding = codificacaoOem
             };
 
             using Process p = Process.Start(info);
