@@ -30,7 +30,7 @@ partial class Program
 
     static async Task Main()
     {
-        Console.OutputEncoding = System.Text.Encoding.UTF8;
+        Console.OutputEncoding = Encoding.UTF8;
         Console.Title = "Equipe Aurora Digital";
 
         EscreverTitulo();
@@ -111,7 +111,7 @@ partial class Program
 
         // The local file is written before any network call, so it exists even when the upload
         // fails; the failure message below relies on that.
-        File.WriteAllText(caminho, relatorio, System.Text.Encoding.UTF8);
+        File.WriteAllText(caminho, relatorio, Encoding.UTF8);
 
         // Only the uploaded copy is capped, at 650000 characters for company machines and 4000 for
         // personal ones; the local file keeps the full text. For mostly ASCII text, 650000 keeps
