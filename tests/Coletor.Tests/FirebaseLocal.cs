@@ -64,7 +64,7 @@ public class FirebaseLocal : IDisposable
     }
 
     /// <summary>
-    /// The record's ID as the issue states it: the prefix and the first 32 hex digits of SHA-256.
+    /// The record's ID as the collector forms it: the prefix and the first 32 hex digits of SHA-256.
     /// </summary>
     public static string Id(string prefixo, string chave)
     {
